@@ -1,0 +1,72 @@
+using System;
+using System.IO;
+using System.Xml;
+using System.Net.Mail;
+using System.Security.Cryptography.X509Certificates;
+using System.Net.Security;
+using System.Security.Principal;
+
+using System.IO.Compression;
+
+using HtmlAgilityPack;
+using ICSharpCode.SharpZipLib.Zip;
+
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+
+using Microsoft.SqlServer.Server;
+using System.Data.SqlClient;
+using System.Data.SqlTypes;
+
+
+using Functions.tuple;
+
+public class JsonXmlConverter
+{
+    [SqlFunction(SystemDataAccess = SystemDataAccessKind.Read)]
+    public static string JsonXml(string json)
+    {
+        string _tmp_2 = null;
+        StringWriter sw = null;
+        XmlWriter xw = null;
+        try
+        {
+            XmlDocument xml = JsonConvert.DeserializeXmlNode(json);
+
+            sw = new StringWriter();
+            XmlWriterSettings s = new XmlWriterSettings { OmitXmlDeclaration = true };
+            xw = XmlWriter.Create(sw, s);
+            xml.WriteTo(xw);
+            xw.Flush();
+
+            _tmp_2 = sw.GetStringBuilder().ToString();
+        }
+        catch (Exception)
+        {
+        }
+        finally
+        {
+            if (xw != null) xw.Close();
+            if (sw != null) sw.Close();
+        }
+        return _tmp_2;
+    }
+
+    [SqlFunction(SystemDataAccess = SystemDataAccessKind.Read)]
+    public static string XmlJson(string xml)
+    {
+        string _tmp_1 = null;
+        try
+        {
+            var doc = new System.Xml.XmlDocument();
+            doc.XmlResolver = null;
+            doc.LoadXml(xml);
+
+            _tmp_1 = JsonConvert.SerializeXmlNode(doc, Newtonsoft.Json.Formatting.None);
+        }
+        catch (Exception)
+        {
+        }
+        return _tmp_1;
+    }
+}

@@ -1,0 +1,123 @@
+using System;
+using Microsoft.SqlServer.Server;
+
+using Functions.tuple;
+using System.Data.SqlTypes;
+
+using System.Collections;
+using System.Collections.Generic;
+
+using System.IO;
+using System.Security.Principal;
+
+using static System.Environment;
+
+public class LineFinder
+{
+    [SqlFunction(FillRowMethodName = "columns", SystemDataAccess = SystemDataAccessKind.Read,
+    TableDefinition = "log int,path nvarchar(max),filename nvarchar(255),path_file nvarchar(max),date_create datetime,date_modify datetime")]
+    public static IEnumerable FindRowInFile(string path, string file, string find, int pos, string date, char delimitator, int row, string filter)
+    {
+        string _rtn_0;
+        List<Sextuple<int, string, string, string, SqlDateTime, SqlDateTime>> _rtn_1 = new List<Sextuple<int, string, string, string, SqlDateTime, SqlDateTime>>();
+
+        StreamReader f = null;
+        string line = null;
+        string[] fields = null;
+        FileHelper.FileInfo fi = null;
+        FileHelper v = new FileHelper();
+
+        int _log = 0;
+        try
+        {
+            _log = 10;
+            pos--;
+            row = Math.Max(1, row);
+            pos = Math.Max(0, pos);
+
+            if (!path.Substring(path.Length - 1, 1).Equals("\\")) path += "\\";
+
+            _log = 20;
+            string[] files;
+            if (file != null && !file.Trim().Equals(""))
+            {
+                files = new string[] { path + file };
+            }
+            else
+            {
+                _rtn_0 = v.SetDirectory(path, "*" + filter, SearchOption.AllDirectories, out files);
+                if (!_rtn_0.Equals("")) throw new Exception(_rtn_0);
+            }
+
+            find = find.Trim().ToLower();
+
+            foreach (var file1 in files)
+            {
+                try
+                {
+                    _rtn_0 = v.SetFileInfo(file1, out fi);
+                    if (!_rtn_0.Equals("")) throw new Exception(_rtn_0);
+                    if (date.Equals("") || fi.LastWriteTime.ToString("yyyyMMdd").Equals(date))
+                    {
+                        _rtn_0 = v.SetStreamReader(file1, 0, out f);
+                        if (!_rtn_0.Equals("")) throw new Exception(_rtn_0);
+
+                        for (int i = 0; i < row; i++) line = f.ReadLine();
+
+                        fields = line.Split(delimitator);
+
+                        if (fields.Length > pos)
+                        {
+                            if (fields[pos].Trim().ToLower().Equals(find))
+                                _rtn_1.Add(new Sextuple<int, string, string, string, SqlDateTime, SqlDateTime>(0,
+                                fi.Directory.FullName, fi.Name, fi.Directory.FullName + "\\" + fi.Name,
+                                fi.CreationTime, fi.LastWriteTime));
+                        }
+
+                        f.Close();
+                    }
+                }
+                catch (Exception e3)
+                {
+                    if (fi != null)
+                    {
+                        _rtn_1.Add(new Sextuple<int, string, string, string, SqlDateTime, SqlDateTime>(-1,
+                        fi.Directory.FullName, fi.Name, "" + _log + " " + e3.ToString(),
+                        fi.CreationTime, fi.LastWriteTime));
+                        if (f != null) f.Close();
+                    }
+                    else
+                    {
+                        _rtn_1.Add(new Sextuple<int, string, string, string, SqlDateTime, SqlDateTime>(-2,
+                        "", "", "" + _log + " " + e3.ToString(),
+                        SqlDateTime.Null, SqlDateTime.Null));
+                    }
+                }
+            }
+
+            return _rtn_1;
+        }
+        catch (Exception e1)
+        {
+            if (f != null) f.Close();
+            _rtn_1.Add(new Sextuple<int, string, string, string, SqlDateTime, SqlDateTime>(-3,
+                "", "", "" + _log + " " + e1.ToString(),
+                SqlDateTime.Null, SqlDateTime.Null));
+            return _rtn_1;
+        }
+    }
+
+    private static void columns(Object resultObj, out SqlInt32 log, out SqlString path, out SqlString filename,
+    out SqlString path_file, out SqlDateTime date_create, out SqlDateTime date_modify)
+    {
+        Sextuple<int, string, string, string, SqlDateTime, SqlDateTime> _tmp_1 =
+          (Sextuple<int, string, string, string, SqlDateTime, SqlDateTime>)resultObj;
+        log = _tmp_1.Item1;
+        path = _tmp_1.Item2;
+        filename = _tmp_1.Item3;
+        path_file = _tmp_1.Item4;
+        date_create = _tmp_1.Item5;
+        date_modify = _tmp_1.Item6;
+    }
+
+}

@@ -1,0 +1,102 @@
+using System;
+using System.Net.Mail;
+using System.Net;
+using System.Security.Cryptography.X509Certificates;
+using System.Net.Security;
+using System.Linq;
+using System.Security.Principal;
+
+using System.IO.Compression;
+
+using HtmlAgilityPack;
+using ICSharpCode.SharpZipLib.Zip;
+
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+
+using Microsoft.SqlServer.Server;
+using System.Data.SqlClient;
+using System.Data.SqlTypes;
+
+
+using Functions.tuple;
+
+public class MailSender
+{
+    [SqlFunction(SystemDataAccess = SystemDataAccessKind.Read)]
+    public static int SendMail(string smtpserver, string user, string pass, int port, bool EnableSsl, string from, string to, string cc, string subject, string body, string attachment)
+    {
+        FileHelper v;
+        Attachment attach = null;
+
+        int _rtn_2 = 1;
+        MailMessage mail = null;
+        try
+        {
+            v = new FileHelper();
+
+            _rtn_2 = 10;
+            mail = new MailMessage();
+            SmtpClient SmtpServer = new SmtpClient(smtpserver);
+
+            _rtn_2 = 20;
+            SmtpServer.Port = port;
+            SmtpServer.Credentials = new NetworkCredential(user, pass);
+            SmtpServer.EnableSsl = EnableSsl;
+
+            _rtn_2 = 30;
+            mail.From = new MailAddress(from);
+            string[] to2 = to.Split(',');
+            foreach (var v2 in to2)
+            {
+                try
+                {
+                    mail.To.Add(v2);
+                }
+                catch (Exception)
+                {
+                }
+            }
+            string[] cc2 = cc.Split(',');
+            foreach (var v2 in cc2)
+            {
+                try
+                {
+                    mail.CC.Add(v2);
+                }
+                catch (Exception)
+                {
+                }
+            }
+
+            mail.Subject = subject;
+            mail.Body = body;
+            mail.IsBodyHtml = true;
+
+            _rtn_2 = 40;
+            string[] attachs = new string[0];
+            if (attachment.Length > 0)
+            {
+                attachs = attachment.Split(',');
+            }
+            foreach (var v2 in attachs)
+            {
+                v.SetAttachment(v2, ref attach);
+                mail.Attachments.Add(attach);
+            }
+
+            _rtn_2 = 50;
+            SmtpServer.Send(mail);
+
+            return 1;
+        }
+        catch (System.Exception)
+        {
+            return -_rtn_2;
+        }
+        finally
+        {
+            if (mail != null) mail.Dispose();
+        }
+    }
+}
