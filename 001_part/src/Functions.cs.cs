@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Data.SqlTypes;
 using System.IO;
 
-using Excel;
+using ExcelDataReader;
 
 using Functions.tuple;
 
@@ -24,19 +24,19 @@ public class DelimitedFileFunctions {
 			row = Math.Max(1, row);
 			string[] w = null;
 			if (xls<0) {
-				y = s.SetStreamReader(path + file, 0, ref i);
+				y = s.SetStreamReader(path + file, 0, out i);
 				
 				if(!y.Equals("")) throw new Exception(y);
 				for (int j = 0; j < row; j++) v = i.ReadLine();
 				w = v.Split(delimitator);
 			} else {
-				y = s.SetFileStream(path + file, FileMode.Open, FileAccess.Read, ref p);
+				y = s.SetFileStream(path + file, FileMode.Open, FileAccess.Read, out p);
 				if (!y.Equals("")) throw new Exception(y);
 				r = ExcelReaderFactory.CreateBinaryReader(p);
 				for (int j = 0; j < xls; j++) r.NextResult();
 				for (int j = 0; j < row; j++) {
 					r.Read();
-					if (row > r.rows) throw new Exception("row out of range");
+					if (row > r.RowCount) throw new Exception("row out of range");
 				}
 				w = new string[r.FieldCount];
 				for (int j = 0; j < w.Length; j++) {

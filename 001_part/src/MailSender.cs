@@ -81,7 +81,7 @@ public class MailSender
             }
             foreach (var v2 in attachs)
             {
-                v.SetAttachment(v2, ref attach);
+                v.SetAttachment(v2, out attach);
                 mail.Attachments.Add(attach);
             }
 

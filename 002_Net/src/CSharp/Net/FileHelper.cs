@@ -9,8 +9,9 @@ using System.Data;
 using System.Data.SqlClient;
 using System.Collections;
 using System.Linq;
+using tuple = Functions.tuple;
 
-public class FileOperations
+public class FileHelper
 {
 	public string name;
 	public string err;
@@ -23,7 +24,7 @@ public class FileOperations
 
 	System.IO.FileInfo FileInfo_tmp = null;
 
-	public FileOperations ()
+	public FileHelper ()
 	{
 		IEnumerable rs0 = ParameterStore.GetParametersMem ("");
 		if (rs0 != null) {
