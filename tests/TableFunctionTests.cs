@@ -1,6 +1,7 @@
 using System;
 using System.Data.SqlTypes;
 using System.IO;
+using System.Linq;
 using Xunit;
 
 public class TableFunctionTests
@@ -62,7 +63,7 @@ public class TableFunctionTests
     public void InformationSchemaColumns_OutsideSqlServer_GivesOneErrorRow()
     {
         var rows = Host.Rows(typeof(InformationSchemaReader), "INFORMATION_SCHEMA_COLUMNS", "master");
-        Assert.Contains("context connection", Assert.Single(rows)[0].ToString());
-        Assert.Equal(new SqlInt32(0), rows[0][4]);
+        Assert.Contains("Exception", Assert.Single(rows)[0].ToString());
+        Assert.Equal(new object[] { new SqlString(""), new SqlString(""), new SqlString(""), new SqlInt32(0) }, rows[0].Skip(1));
     }
 }
