@@ -43,12 +43,26 @@ public class UserTypeTests
         Assert.Equal("x,y", Host.Stored(a).ToString());
     }
 
-    static SqlString Aggregate(bool distinct, int sort, params string[] values)
+    [Fact]
+    public void Array_ValueDel_SplitsByTheGivenDelimiter()
+    {
+        Array a = Array.Parse("a,b|c");
+        Assert.Equal(new SqlString("b|c"), a.value_del(1, ','));
+        Assert.True(a.value_del(2, ',').IsNull);
+    }
+
+    // A partial aggregate, stored as SQL Server stores it.
+    static InlineAggr Partial(bool distinct, int sort, params string[] values)
     {
         InlineAggr g = new InlineAggr();
         g.Init();
         foreach (string v in values) g.Accumulate(v == null ? SqlString.Null : v, ',', distinct, sort);
-        return Host.Stored(g).Terminate();
+        return Host.Stored(g);
+    }
+
+    static SqlString Aggregate(bool distinct, int sort, params string[] values)
+    {
+        return Partial(distinct, sort, values).Terminate();
     }
 
     [Fact]
@@ -60,5 +74,17 @@ public class UserTypeTests
         Assert.Equal(new SqlString("b,c,a"), Aggregate(true, 0, "b", "c", null, "a", "b"));
         Assert.Equal(new SqlString("a,b,c"), Aggregate(true, 1, "b", "c", "a", "b"));
         Assert.True(Aggregate(false, 0, (string)null).IsNull);
+    }
+
+    [Fact]
+    public void InlineAggr_Merge_AddsTheOtherGroupsValues()
+    {
+        InlineAggr g = Partial(true, 1, "c", "a");
+        g.Merge(Partial(true, 1, "b", "a", "d"));
+        Assert.Equal(new SqlString("a,b,c,d"), g.Terminate());
+
+        g = Partial(false, 0, "c", "a");
+        g.Merge(Partial(false, 0, "b", "a", "b"));
+        Assert.Equal(new SqlString("c,a,b,a,b"), g.Terminate());
     }
 }

@@ -113,7 +113,10 @@ public struct Array : INullable, IBinarySerialize
 
     public SqlString value_del(int pos, char del)
     {
-        return "";
+        if (s == null) return null;
+        string[] v = s.ToString().Split(del);
+        if (pos > v.Length - 1 || pos < 0) return null;
+        else return v[pos].Substring(0, Math.Min(4000, v[pos].Length));
     }
 
     [SqlMethod(IsMutator = true, InvokeIfReceiverIsNull = true, OnNullCall = true)]

@@ -63,7 +63,11 @@ public struct InlineAggr : IBinarySerialize
 
     public void Merge(InlineAggr Group)
     {
-
+        List<string> lista_keys = Group.s_val.Keys.ToList();
+        foreach (var pos in Group.s_pos)
+        {
+            Accumulate(lista_keys[pos], Group.del, Group.distinct, Group.sort);
+        }
     }
 
     [return: SqlFacet(MaxSize = -1)]
