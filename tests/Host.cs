@@ -1,9 +1,13 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
+using System.Threading;
 using Microsoft.SqlServer.Server;
 
 // Calls the assembly's objects the way SQL Server does.
@@ -14,6 +18,28 @@ static class Host
         string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(dir);
         return dir;
+    }
+
+    public static int FreePort()
+    {
+        TcpListener l = new TcpListener(IPAddress.Loopback, 0);
+        l.Start();
+        int port = ((IPEndPoint)l.LocalEndpoint).Port;
+        l.Stop();
+        return port;
+    }
+
+    // A server of Debian's python3 on 127.0.0.1:port, returned once it takes connections.
+    public static Process Server(string args, int port)
+    {
+        Process p = Process.Start(new ProcessStartInfo("/usr/bin/python3", args) { UseShellExecute = false });
+        for (int i = 0; i < 100; ++i)
+        {
+            try { new TcpClient("127.0.0.1", port).Close(); return p; }
+            catch (SocketException) { Thread.Sleep(100); }
+        }
+        p.Kill();
+        throw new Exception("no server on port " + port);
     }
 
     // A table-valued function: each row goes through the fill-row method its attribute names.
