@@ -41,6 +41,10 @@ public class UserTypeTests
         Assert.True(a.value(2).IsNull);
         Assert.Equal(new SqlString("x,y"), a.GetRaw());
         Assert.Equal("x,y", Host.Stored(a).ToString());
+
+        a = Host.Stored(Array_old.Parse("a|b"));
+        a.Value = "x|y";
+        Assert.Equal(new SqlString("y"), a.value(1));
     }
 
     [Fact]

@@ -37,6 +37,7 @@ public struct Array_old : INullable, IBinarySerialize
     {
         Array_old u = new Array_old();
         u.s = s.Value;
+        u.del = '|';
         u.s_val = s.ToString().Split('|');
         return u;
     }
