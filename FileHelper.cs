@@ -9,6 +9,7 @@ using System.Data;
 using System.Data.SqlClient;
 using System.Collections;
 using System.Linq;
+using System.Text;
 using tuple = Functions.tuple;
 
 public class FileHelper
@@ -71,7 +72,7 @@ public class FileHelper
 
 				using (new NetworkAuth(user, domain, pass))
 				{
-					StreamReader = new StreamReader (file, new SqlBulk.encoding().GetEncoding(enc));
+					StreamReader = new StreamReader (file, Encoding.GetEncoding(enc));
 					
                     return "";
 				}
@@ -173,7 +174,7 @@ public class FileHelper
 
 				using (new NetworkAuth(user, domain, pass))
 				{
-					StreamWriter = new StreamWriter (file, false, new SqlBulk.encoding().GetEncoding(enc));
+					StreamWriter = new StreamWriter (file, false, Encoding.GetEncoding(enc));
 					
                     return "";
 				}
