@@ -11,65 +11,65 @@ using Functions.tuple;
 public class DelimitedFileFunctions {
 	[Microsoft.SqlServer.Server.SqlFunction(SystemDataAccess = Microsoft.SqlServer.Server.SystemDataAccessKind.Read, FillRowMethodName = "columns", TableDefinition = "pos int, row nvarchar(max)")]
 	public static System.Collections.IEnumerable RowToColumn(string path, string file, char delimitator, int row, int xls) {
-		List<Pair<int, string>> d = new List<Pair<int, string>>();
-		StreamReader i = null;
-		FileStream p = null;
-		IExcelDataReader r = null;
-		FileHelper s = new FileHelper();
+		List<Pair<int, string>> rows = new List<Pair<int, string>>();
+		StreamReader reader = null;
+		FileStream stream = null;
+		IExcelDataReader excel = null;
+		FileHelper helper = new FileHelper();
 		try {
 			if(!path.Substring(path.Length - 1, 1).Equals("\\"))
 				path += "\\";
-			string y;
-			string v = null;
+			string err;
+			string line = null;
 			row = Math.Max(1, row);
-			string[] w = null;
+			string[] fields = null;
 			if (xls<0) {
-				y = s.SetStreamReader(path + file, 0, out i);
+				err = helper.SetStreamReader(path + file, 0, out reader);
 				
-				if(!y.Equals("")) throw new Exception(y);
-				for (int j = 0; j < row; j++) v = i.ReadLine();
-				w = v.Split(delimitator);
+				if(!err.Equals("")) throw new Exception(err);
+				for (int j = 0; j < row; j++) line = reader.ReadLine();
+				fields = line.Split(delimitator);
 			} else {
-				y = s.SetFileStream(path + file, FileMode.Open, FileAccess.Read, out p);
-				if (!y.Equals("")) throw new Exception(y);
-				r = ExcelReaderFactory.CreateBinaryReader(p);
-				for (int j = 0; j < xls; j++) r.NextResult();
+				err = helper.SetFileStream(path + file, FileMode.Open, FileAccess.Read, out stream);
+				if (!err.Equals("")) throw new Exception(err);
+				excel = ExcelReaderFactory.CreateBinaryReader(stream);
+				for (int j = 0; j < xls; j++) excel.NextResult();
 				for (int j = 0; j < row; j++) {
-					r.Read();
-					if (row > r.RowCount) throw new Exception("row out of range");
+					excel.Read();
+					if (row > excel.RowCount) throw new Exception("row out of range");
 				}
-				w = new string[r.FieldCount];
-				for (int j = 0; j < w.Length; j++) {
-					w[j] = r[j] + "";
+				fields = new string[excel.FieldCount];
+				for (int j = 0; j < fields.Length; j++) {
+					fields[j] = excel[j] + "";
 				}
 			}
-			int t = w.Length;
-			if (w[t - 1].Trim().Equals("")) t--;
-			for (int j = 0; j < t; j++) {
-				d.Add(new Pair<int, string>(j + 1, w[j]));
+			int count = fields.Length;
+			if (fields[count - 1].Trim().Equals("")) count--;
+			for (int j = 0; j < count; j++) {
+				rows.Add(new Pair<int, string>(j + 1, fields[j]));
 			}
 			if (xls < 0) {
-				if (i != null) i.Close();
+				if (reader != null) reader.Close();
 			} else {
-				if (r != null) r.Close();
-				if (p != null) p.Close();
+				if (excel != null) excel.Close();
+				if (stream != null) stream.Close();
 			}
-			return d;
+			return rows;
 		} catch (Exception) {
 			if (xls < 0) {
-				if (i != null) i.Close();
+				if (reader != null) reader.Close();
 			} else {
-				if (r != null) r.Close();
-				if (p != null) p.Close();
+				if (excel != null) excel.Close();
+				if (stream != null) stream.Close();
 			}
 		}
 		return null;
 	}
 
 	private static void columns(Object resultObj,
-		out int pos, out SqlString path) {
-		Pair<int, string> s = (Pair<int, string>)resultObj;
-		pos = s.Item1;
-		path = s.Item2;
+		out int pos, out SqlString row) {
+		Pair<int, string> result = (Pair<int, string>)resultObj;
+		pos = result.Item1;
+		row = result.Item2;
 	}
 }

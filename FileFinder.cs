@@ -18,10 +18,10 @@ public class FileFinder
         TableDefinition = "path nvarchar(max),filename nvarchar(255),path_file nvarchar(max),date_create datetime,date_modify datetime")]
     public static IEnumerable FindFiles(string path, string filter, bool subdir)
     {
-        string _rtn_0;
-        List<Quintuple<string, string, string, SqlDateTime, SqlDateTime>> _rtn_1 = new List<Quintuple<string, string, string, SqlDateTime, SqlDateTime>>();
+        string err;
+        List<Quintuple<string, string, string, SqlDateTime, SqlDateTime>> rows = new List<Quintuple<string, string, string, SqlDateTime, SqlDateTime>>();
         WindowsImpersonationContext _impersonation = null;
-        FileHelper v = new FileHelper();
+        FileHelper helper = new FileHelper();
         try
         {
             if (!path.Substring(path.Length - 1, 1).Equals("\\")) path += "\\";
@@ -31,21 +31,21 @@ public class FileFinder
             if (subdir) searchOption = SearchOption.AllDirectories;
             else searchOption = SearchOption.TopDirectoryOnly;
 
-            _rtn_0 = v.SetDirectory(path, "*" + filter, searchOption,
+            err = helper.SetDirectory(path, "*" + filter, searchOption,
                 out string[] files);
 
-            if (!_rtn_0.Equals("")) throw new Exception(_rtn_0);
+            if (!err.Equals("")) throw new Exception(err);
 
             foreach (var file in files)
             {
-                _rtn_0 = v.SetFileInfo(file, out FileHelper.FileInfo file_info);
-                if (!_rtn_0.Equals("")) throw new Exception(_rtn_0);
+                err = helper.SetFileInfo(file, out FileHelper.FileInfo file_info);
+                if (!err.Equals("")) throw new Exception(err);
 
-                _rtn_1.Add(new Quintuple<string, string, string, SqlDateTime, SqlDateTime>(file_info.Path, file_info.Name,
+                rows.Add(new Quintuple<string, string, string, SqlDateTime, SqlDateTime>(file_info.Path, file_info.Name,
                     file_info.FullName, new SqlDateTime(file_info.CreationTime), new SqlDateTime(file_info.LastWriteTime)));
             }
 
-            return _rtn_1;
+            return rows;
         }
         catch (Exception)
         {
@@ -60,12 +60,12 @@ public class FileFinder
     private static void columns(Object resultObj, out SqlString path, out SqlString filename,
     out SqlString path_file, out SqlDateTime date_create, out SqlDateTime date_modify)
     {
-        Quintuple<string, string, string, SqlDateTime, SqlDateTime> _tmp_1 =
+        Quintuple<string, string, string, SqlDateTime, SqlDateTime> result =
           (Quintuple<string, string, string, SqlDateTime, SqlDateTime>)resultObj;
-        path = _tmp_1.Item1;
-        filename = _tmp_1.Item2;
-        path_file = _tmp_1.Item3;
-        date_create = _tmp_1.Item4;
-        date_modify = _tmp_1.Item5;
+        path = result.Item1;
+        filename = result.Item2;
+        path_file = result.Item3;
+        date_create = result.Item4;
+        date_modify = result.Item5;
     }
 }

@@ -17,12 +17,12 @@ public class InformationSchemaReader
         TableDefinition = "TABLE_SCHEMA nvarchar(255),TABLE_NAME nvarchar(255),SCHEMA_TABLE nvarchar(255),COLUMN_NAME nvarchar(255),ORDINAL_POSITION int")]
     public static IEnumerable INFORMATION_SCHEMA_COLUMNS(string db)
     {
-        List<Quintuple<string, string, string, string, SqlInt32>> _rtn_0;
+        List<Quintuple<string, string, string, string, SqlInt32>> rows;
         try
         {
             lock (obj)
             {
-                _rtn_0 = new List<Quintuple<string, string, string, string, SqlInt32>>();
+                rows = new List<Quintuple<string, string, string, string, SqlInt32>>();
                 SqlConnection c1 = new SqlConnection("context connection=true");
                 c1.Open();
 
@@ -33,7 +33,7 @@ public class InformationSchemaReader
 
                 while (r.Read())
                 {
-                    _rtn_0.Add(new Quintuple<string, string, string, string, SqlInt32>(r[0].ToString(), r[1].ToString(), r[0] + "." + r[1],
+                    rows.Add(new Quintuple<string, string, string, string, SqlInt32>(r[0].ToString(), r[1].ToString(), r[0] + "." + r[1],
                         r[2].ToString(), SqlInt32.Parse(r[3].ToString())));
                 }
 
@@ -41,28 +41,28 @@ public class InformationSchemaReader
                 r.Dispose();
                 c1.Close();
 
-                return _rtn_0;
+                return rows;
             }
         }
         catch (Exception e1)
         {
-            _rtn_0 = new List<Quintuple<string, string, string, string, SqlInt32>>();
+            rows = new List<Quintuple<string, string, string, string, SqlInt32>>();
             string message = e1.ToString();
-            _rtn_0.Add(new Quintuple<string, string, string, string, SqlInt32>(message.Substring(0, Math.Min(254, message.Length)), "", "", "", 0));
-            return _rtn_0;
+            rows.Add(new Quintuple<string, string, string, string, SqlInt32>(message.Substring(0, Math.Min(254, message.Length)), "", "", "", 0));
+            return rows;
         }
     }
 
     private static void columns(Object resultObj, out SqlString TABLE_SCHEMA, out SqlString TABLE_NAME,
     out SqlString SCHEMA_TABLE, out SqlString COLUMN_NAME, out SqlInt32 ORDINAL_POSITION)
     {
-        Quintuple<string, string, string, string, SqlInt32> _tmp_1 =
+        Quintuple<string, string, string, string, SqlInt32> result =
           (Quintuple<string, string, string, string, SqlInt32>)resultObj;
-        TABLE_SCHEMA = _tmp_1.Item1;
-        TABLE_NAME = _tmp_1.Item2;
-        SCHEMA_TABLE = _tmp_1.Item3;
-        COLUMN_NAME = _tmp_1.Item4;
-        ORDINAL_POSITION = _tmp_1.Item5;
+        TABLE_SCHEMA = result.Item1;
+        TABLE_NAME = result.Item2;
+        SCHEMA_TABLE = result.Item3;
+        COLUMN_NAME = result.Item4;
+        ORDINAL_POSITION = result.Item5;
     }
 
 }

@@ -26,7 +26,7 @@ public class JsonXmlConverter
     [SqlFunction(SystemDataAccess = SystemDataAccessKind.Read)]
     public static string JsonXml(string json)
     {
-        string _tmp_2 = null;
+        string result = null;
         StringWriter sw = null;
         XmlWriter xw = null;
         try
@@ -39,7 +39,7 @@ public class JsonXmlConverter
             xml.WriteTo(xw);
             xw.Flush();
 
-            _tmp_2 = sw.GetStringBuilder().ToString();
+            result = sw.GetStringBuilder().ToString();
         }
         catch (Exception)
         {
@@ -49,24 +49,24 @@ public class JsonXmlConverter
             if (xw != null) xw.Close();
             if (sw != null) sw.Close();
         }
-        return _tmp_2;
+        return result;
     }
 
     [SqlFunction(SystemDataAccess = SystemDataAccessKind.Read)]
     public static string XmlJson(string xml)
     {
-        string _tmp_1 = null;
+        string result = null;
         try
         {
             var doc = new System.Xml.XmlDocument();
             doc.XmlResolver = null;
             doc.LoadXml(xml);
 
-            _tmp_1 = JsonConvert.SerializeXmlNode(doc, Newtonsoft.Json.Formatting.None);
+            result = JsonConvert.SerializeXmlNode(doc, Newtonsoft.Json.Formatting.None);
         }
         catch (Exception)
         {
         }
-        return _tmp_1;
+        return result;
     }
 }

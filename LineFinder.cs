@@ -18,14 +18,14 @@ public class LineFinder
     TableDefinition = "log int,path nvarchar(max),filename nvarchar(255),path_file nvarchar(max),date_create datetime,date_modify datetime")]
     public static IEnumerable FindRowInFile(string path, string file, string find, int pos, string date, char delimitator, int row, string filter)
     {
-        string _rtn_0;
-        List<Sextuple<int, string, string, string, SqlDateTime, SqlDateTime>> _rtn_1 = new List<Sextuple<int, string, string, string, SqlDateTime, SqlDateTime>>();
+        string err;
+        List<Sextuple<int, string, string, string, SqlDateTime, SqlDateTime>> rows = new List<Sextuple<int, string, string, string, SqlDateTime, SqlDateTime>>();
 
         StreamReader f = null;
         string line = null;
         string[] fields = null;
         FileHelper.FileInfo fi = null;
-        FileHelper v = new FileHelper();
+        FileHelper helper = new FileHelper();
 
         int _log = 0;
         try
@@ -45,8 +45,8 @@ public class LineFinder
             }
             else
             {
-                _rtn_0 = v.SetDirectory(path, "*" + filter, SearchOption.AllDirectories, out files);
-                if (!_rtn_0.Equals("")) throw new Exception(_rtn_0);
+                err = helper.SetDirectory(path, "*" + filter, SearchOption.AllDirectories, out files);
+                if (!err.Equals("")) throw new Exception(err);
             }
 
             find = find.Trim().ToLower();
@@ -55,12 +55,12 @@ public class LineFinder
             {
                 try
                 {
-                    _rtn_0 = v.SetFileInfo(file1, out fi);
-                    if (!_rtn_0.Equals("")) throw new Exception(_rtn_0);
+                    err = helper.SetFileInfo(file1, out fi);
+                    if (!err.Equals("")) throw new Exception(err);
                     if (date.Equals("") || fi.LastWriteTime.ToString("yyyyMMdd").Equals(date))
                     {
-                        _rtn_0 = v.SetStreamReader(file1, 0, out f);
-                        if (!_rtn_0.Equals("")) throw new Exception(_rtn_0);
+                        err = helper.SetStreamReader(file1, 0, out f);
+                        if (!err.Equals("")) throw new Exception(err);
 
                         for (int i = 0; i < row; i++) line = f.ReadLine();
 
@@ -69,7 +69,7 @@ public class LineFinder
                         if (fields.Length > pos)
                         {
                             if (fields[pos].Trim().ToLower().Equals(find))
-                                _rtn_1.Add(new Sextuple<int, string, string, string, SqlDateTime, SqlDateTime>(0,
+                                rows.Add(new Sextuple<int, string, string, string, SqlDateTime, SqlDateTime>(0,
                                 fi.Directory.FullName, fi.Name, fi.Directory.FullName + "\\" + fi.Name,
                                 fi.CreationTime, fi.LastWriteTime));
                         }
@@ -81,43 +81,43 @@ public class LineFinder
                 {
                     if (fi != null)
                     {
-                        _rtn_1.Add(new Sextuple<int, string, string, string, SqlDateTime, SqlDateTime>(-1,
+                        rows.Add(new Sextuple<int, string, string, string, SqlDateTime, SqlDateTime>(-1,
                         fi.Directory.FullName, fi.Name, "" + _log + " " + e3.ToString(),
                         fi.CreationTime, fi.LastWriteTime));
                         if (f != null) f.Close();
                     }
                     else
                     {
-                        _rtn_1.Add(new Sextuple<int, string, string, string, SqlDateTime, SqlDateTime>(-2,
+                        rows.Add(new Sextuple<int, string, string, string, SqlDateTime, SqlDateTime>(-2,
                         "", "", "" + _log + " " + e3.ToString(),
                         SqlDateTime.Null, SqlDateTime.Null));
                     }
                 }
             }
 
-            return _rtn_1;
+            return rows;
         }
         catch (Exception e1)
         {
             if (f != null) f.Close();
-            _rtn_1.Add(new Sextuple<int, string, string, string, SqlDateTime, SqlDateTime>(-3,
+            rows.Add(new Sextuple<int, string, string, string, SqlDateTime, SqlDateTime>(-3,
                 "", "", "" + _log + " " + e1.ToString(),
                 SqlDateTime.Null, SqlDateTime.Null));
-            return _rtn_1;
+            return rows;
         }
     }
 
     private static void columns(Object resultObj, out SqlInt32 log, out SqlString path, out SqlString filename,
     out SqlString path_file, out SqlDateTime date_create, out SqlDateTime date_modify)
     {
-        Sextuple<int, string, string, string, SqlDateTime, SqlDateTime> _tmp_1 =
+        Sextuple<int, string, string, string, SqlDateTime, SqlDateTime> result =
           (Sextuple<int, string, string, string, SqlDateTime, SqlDateTime>)resultObj;
-        log = _tmp_1.Item1;
-        path = _tmp_1.Item2;
-        filename = _tmp_1.Item3;
-        path_file = _tmp_1.Item4;
-        date_create = _tmp_1.Item5;
-        date_modify = _tmp_1.Item6;
+        log = result.Item1;
+        path = result.Item2;
+        filename = result.Item3;
+        path_file = result.Item4;
+        date_create = result.Item5;
+        date_modify = result.Item6;
     }
 
 }

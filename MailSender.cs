@@ -26,25 +26,25 @@ public class MailSender
     [SqlFunction(SystemDataAccess = SystemDataAccessKind.Read)]
     public static int SendMail(string smtpserver, string user, string pass, int port, bool EnableSsl, string from, string to, string cc, string subject, string body, string attachment)
     {
-        FileHelper v;
+        FileHelper helper;
         Attachment attach = null;
 
-        int _rtn_2 = 1;
+        int stage = 1;
         MailMessage mail = null;
         try
         {
-            v = new FileHelper();
+            helper = new FileHelper();
 
-            _rtn_2 = 10;
+            stage = 10;
             mail = new MailMessage();
             SmtpClient SmtpServer = new SmtpClient(smtpserver);
 
-            _rtn_2 = 20;
+            stage = 20;
             SmtpServer.Port = port;
             SmtpServer.Credentials = new NetworkCredential(user, pass);
             SmtpServer.EnableSsl = EnableSsl;
 
-            _rtn_2 = 30;
+            stage = 30;
             mail.From = new MailAddress(from);
             string[] to2 = to.Split(',');
             foreach (var v2 in to2)
@@ -73,7 +73,7 @@ public class MailSender
             mail.Body = body;
             mail.IsBodyHtml = true;
 
-            _rtn_2 = 40;
+            stage = 40;
             string[] attachs = new string[0];
             if (attachment.Length > 0)
             {
@@ -81,18 +81,18 @@ public class MailSender
             }
             foreach (var v2 in attachs)
             {
-                v.SetAttachment(v2, out attach);
+                helper.SetAttachment(v2, out attach);
                 mail.Attachments.Add(attach);
             }
 
-            _rtn_2 = 50;
+            stage = 50;
             SmtpServer.Send(mail);
 
             return 1;
         }
         catch (System.Exception)
         {
-            return -_rtn_2;
+            return -stage;
         }
         finally
         {

@@ -10,45 +10,45 @@ public class NetworkFileDownloader
     [SqlFunction(SystemDataAccess = SystemDataAccessKind.Read)]
     public static int DownloadFromNetwork(string domain, string user, string pass, string url, string path, string file)
     {
-        string _rtn_0;
-        int _rtn_1 = 1;
+        string err;
+        int stage = 1;
         try
         {
-            FileHelper v = new FileHelper();
+            FileHelper helper = new FileHelper();
 
-            _rtn_1 = 10;
+            stage = 10;
             Uri uri = new Uri(url);
 
-            _rtn_1 = 20;
+            stage = 20;
 
             WebClient client = new WebClient();
             client.Credentials = new NetworkCredential(user, pass, domain);
             client.Headers.Add(HttpRequestHeader.UserAgent,
                                "Mozilla/4.0 (compatible; MSIE 6.0; Windows NT 5.1)");
 
-            _rtn_1 = 30;
+            stage = 30;
 
-            _rtn_0 = v.SetDirectory(path);
-            if (!_rtn_0.Equals(""))
+            err = helper.SetDirectory(path);
+            if (!err.Equals(""))
             {
-                throw new Exception(_rtn_0);
+                throw new Exception(err);
             }
 
-            _rtn_1 = 40;
+            stage = 40;
             ServicePointManager.SecurityProtocol =
                 SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
 
-            _rtn_0 = v.SetDownloadFile(client, uri, path + "\\" + file);
-            if (!_rtn_0.Equals(""))
+            err = helper.SetDownloadFile(client, uri, path + "\\" + file);
+            if (!err.Equals(""))
             {
-                throw new Exception(_rtn_0);
+                throw new Exception(err);
             }
 
             return 1;
         }
         catch (Exception)
         {
-            return -_rtn_1;
+            return -stage;
         }
     }
 }

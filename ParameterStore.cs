@@ -19,7 +19,7 @@ public class ParameterStore
 			{
 				if (parameters == null)
 				{
-					List<tuple.parameter<string, int, string, SqlString, DateTime>> _rtn_0 = new List<tuple.parameter<string, int, string, SqlString, DateTime>>();
+					List<tuple.parameter<string, int, string, SqlString, DateTime>> rows = new List<tuple.parameter<string, int, string, SqlString, DateTime>>();
 					SqlConnection c1 = new SqlConnection("context connection=true");
 					c1.Open();
 
@@ -28,7 +28,7 @@ public class ParameterStore
 
 					while (r.Read())
 					{
-						_rtn_0.Add(new tuple.parameter<string, int, string, SqlString, DateTime>(r[0].ToString(), r.GetInt32(1), r[2].ToString(),
+						rows.Add(new tuple.parameter<string, int, string, SqlString, DateTime>(r[0].ToString(), r.GetInt32(1), r[2].ToString(),
 							r.GetSqlString(3), r.GetDateTime(4)));
 					}
 
@@ -36,7 +36,7 @@ public class ParameterStore
 					r.Dispose();
 					c1.Close();
 
-					parameters = _rtn_0;
+					parameters = rows;
 				}
 
 				return parameters.Where(t => t.Name.StartsWith(name)).ToList();
