@@ -43,7 +43,7 @@ public struct Array : INullable, IBinarySerialize
         Array u = new Array();
         u.is_Null = s.IsNull;
 
-        u.s_val = new System.Collections.Generic.List<string>();
+        u.s_val = new List<string>();
         u.d = '|';
         if (!u.IsNull && !s.Equals(""))
         {
@@ -128,7 +128,7 @@ public struct Array : INullable, IBinarySerialize
             {
                 s_val.Clear();
             }
-            s_val.AddRange(v.ToString().Split(d));
+            s_val.AddRange(v.Split(d));
             text();
         }
 
@@ -139,12 +139,11 @@ public struct Array : INullable, IBinarySerialize
     {
         if (!is_Null && v != null)
         {
-            string[] array = v.ToString().Split(d);
+            string[] array = v.Split(d);
 
             foreach (var c1 in array)
             {
-                string tmp = c1;
-                s_val.RemoveAll(t => t == tmp);
+                s_val.RemoveAll(t => t == c1);
             }
             text();
         }

@@ -38,7 +38,7 @@ public struct Array_old : INullable, IBinarySerialize
         Array_old u = new Array_old();
         u.s = s.Value;
         u.del = '|';
-        u.s_val = s.ToString().Split('|');
+        u.s_val = s.ToString().Split(u.del);
         return u;
     }
 

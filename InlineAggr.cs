@@ -30,7 +30,6 @@ public struct InlineAggr : IBinarySerialize
     //Esto se va a indexar porque voy a guardar la posIcion
     public void Accumulate(SqlString Value, char del, bool distinct, int sort)
     {
-        bool execute_db_connection = true;
         this.del = del;
         this.distinct = distinct;
         this.sort = sort;
@@ -48,13 +47,10 @@ public struct InlineAggr : IBinarySerialize
             }
             else
             {
-                if (execute_db_connection == true)
+                if (!s_val.ContainsKey(Value.Value))
                 {
-                    if (!s_val.ContainsKey(Value.Value))
-                    {
-                        s_val.Add(Value.Value, new int[] { s_val.Count, 1 });
-                        s_pos.Add(s_val[Value.Value][0]);
-                    }
+                    s_val.Add(Value.Value, new int[] { s_val.Count, 1 });
+                    s_pos.Add(s_val[Value.Value][0]);
                 }
             }
 

@@ -58,7 +58,7 @@ public class JsonXmlConverter
         string result = null;
         try
         {
-            var doc = new System.Xml.XmlDocument();
+            var doc = new XmlDocument();
             doc.XmlResolver = null;
             doc.LoadXml(xml);
 
