@@ -47,22 +47,22 @@ public class MailSender
             stage = 30;
             mail.From = new MailAddress(from);
             string[] to2 = to.Split(',');
-            foreach (var v2 in to2)
+            foreach (var address in to2)
             {
                 try
                 {
-                    mail.To.Add(v2);
+                    mail.To.Add(address);
                 }
                 catch (Exception)
                 {
                 }
             }
             string[] cc2 = cc.Split(',');
-            foreach (var v2 in cc2)
+            foreach (var address in cc2)
             {
                 try
                 {
-                    mail.CC.Add(v2);
+                    mail.CC.Add(address);
                 }
                 catch (Exception)
                 {
@@ -79,9 +79,9 @@ public class MailSender
             {
                 attachs = attachment.Split(',');
             }
-            foreach (var v2 in attachs)
+            foreach (var file in attachs)
             {
-                helper.SetAttachment(v2, out attach);
+                helper.SetAttachment(file, out attach);
                 mail.Attachments.Add(attach);
             }
 
